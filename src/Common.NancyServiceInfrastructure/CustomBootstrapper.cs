@@ -91,9 +91,9 @@ namespace Common.NancyServiceInfrastructure
 
             var elasticClient = new ElasticClient(new ConnectionSettings(_elasticSearchUri));
 
-            if (!elasticClient.IndexExists(new IndexExistsRequest(errorIndexName)).Exists)
+            if (!elasticClient.Indices.Exists(new IndexExistsRequest(errorIndexName)).Exists)
             {
-                elasticClient.CreateIndex(errorIndexName, index => index
+                elasticClient.Indices.Create(errorIndexName, index => index
                     .Mappings(ms => ms
                         .Map<ErrorResponseLogEntry>(x => x.AutoMap()))
                 );
@@ -125,9 +125,9 @@ namespace Common.NancyServiceInfrastructure
 
                 var elasticClient = new ElasticClient(new ConnectionSettings(_elasticSearchUri));
 
-                if (!elasticClient.IndexExists(new IndexExistsRequest(errorIndexName)).Exists)
+                if (!elasticClient.Indices.Exists(new IndexExistsRequest(errorIndexName)).Exists)
                 {
-                    elasticClient.CreateIndex(errorIndexName, index => index
+                    elasticClient.Indices.Create(errorIndexName, index => index
                         .Mappings(ms => ms
                             .Map<ErrorResponseLogEntry>(x => x.AutoMap()))
                     );
@@ -160,9 +160,9 @@ namespace Common.NancyServiceInfrastructure
 
             var elasticClient = new ElasticClient(new ConnectionSettings(_elasticSearchUri));
 
-            if (!elasticClient.IndexExists(new IndexExistsRequest(serviceRequestIndexName)).Exists)
+            if (!elasticClient.Indices.Exists(new IndexExistsRequest(serviceRequestIndexName)).Exists)
             {
-                elasticClient.CreateIndex(serviceRequestIndexName, index => index
+                elasticClient.Indices.Create(serviceRequestIndexName, index => index
                     .Mappings(ms => ms
                         .Map<ServiceRequestLogEntry>(x => x.AutoMap()))
                 );
