@@ -25,9 +25,9 @@ namespace Common.NancyServiceInfrastructure
 
         public override void Configure(INancyEnvironment environment)
         {
-            environment.AddValue(new DiagnosticsConfiguration(true, "<diagnostics-password>", "dash", "VDSDash", 5, CryptographyConfiguration.NoEncryption));
+            environment.AddValue(new DiagnosticsConfiguration(true, Environment.GetEnvironmentVariable("DIAGNOSTICS_PASSWORD"), "dash", "VDSDash", 5, CryptographyConfiguration.Default));
 
-            var tc = new TraceConfiguration(true, true);
+            var tc = new TraceConfiguration(true, false);
             environment.AddValue(tc);
 
             base.Configure(environment);

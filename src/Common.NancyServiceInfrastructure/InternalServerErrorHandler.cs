@@ -44,10 +44,8 @@ namespace Common.NancyServiceInfrastructure
 
             var res = new ServiceErrorResponse
             {
-                Message = innermostException.Message,
+                Message = "Internal server error",
                 Request = $"{context.Request.Method} {context.Request.Url}", 
-                Trace = innermostException.StackTrace,
-                MachineName = Environment.MachineName, 
                 Timestamp = DateTime.Now 
             };
 

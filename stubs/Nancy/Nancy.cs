@@ -176,7 +176,7 @@ namespace Nancy.Cryptography
 {
     public class CryptographyConfiguration
     {
-        public static readonly CryptographyConfiguration NoEncryption = new();
+        public static readonly CryptographyConfiguration Default = new();
     }
 }
 

@@ -47,7 +47,7 @@ namespace Common.NancyServiceInfrastructure.Tests
             var broken = Get("/orders/broken");
 
             Assert.Equal((HttpStatusCode.NotFound, HttpStatusCode.InternalServerError), (notFound.StatusCode, broken.StatusCode));
-            Assert.Contains("\"message\":\"broken order\"", broken.Body);
+            Assert.Matches("\"message\":\"Internal server error\",.+\"trace\":null,\"machineName\":null", broken.Body);
             Assert.Contains("\"statusCode\":404", Logged("error-orders"));
             Assert.Contains("\"stackTrace\":\"System.InvalidOperationException: broken order", Logged("error-orders"));
         }
