@@ -27,8 +27,7 @@ namespace Common.NancyServiceInfrastructure
         {
             environment.AddValue(new DiagnosticsConfiguration(true, Environment.GetEnvironmentVariable("DIAGNOSTICS_PASSWORD"), "dash", "VDSDash", 5, CryptographyConfiguration.Default));
 
-            var tc = new TraceConfiguration(true, false);
-            environment.AddValue(tc);
+            environment.AddValue(new TraceConfiguration(true, false));
 
             base.Configure(environment);
         }
@@ -144,7 +143,7 @@ namespace Common.NancyServiceInfrastructure
             if (context.Request.Path.Contains("/health"))
             {
                 return null;
-            };
+            }
 
             var slr = new ServiceRequestLogEntry
             {

@@ -49,7 +49,7 @@ namespace Common.NancyServiceInfrastructure
                 Timestamp = DateTime.Now 
             };
 
-            using (var response = new JsonResponse<ServiceErrorResponse>(res, new Nancy.Responses.DefaultJsonSerializer(context.Environment), context.Environment))
+            using (var response = new JsonResponse<ServiceErrorResponse>(res, new DefaultJsonSerializer(context.Environment), context.Environment))
             {
                 response.StatusCode = HttpStatusCode.InternalServerError;
                 context.Response = response;
