@@ -145,7 +145,7 @@ namespace Common.NancyServiceInfrastructure
                 return null;
             }
 
-            var slr = new ServiceRequestLogEntry
+            var srl = new ServiceRequestLogEntry
             {
                 Path = context.Request.Path,
                 Method = context.Request.Method,
@@ -167,7 +167,7 @@ namespace Common.NancyServiceInfrastructure
                 );
             }
 
-            elasticClient.Index(slr, idx => idx
+            elasticClient.Index(srl, idx => idx
                 .Index(serviceRequestIndexName));
 
             return null;
